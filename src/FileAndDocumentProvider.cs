@@ -1,7 +1,6 @@
 namespace TELVATO
 {
     using Windows.Storage;
-    using Windows.Storage.AccessCache;
     using Windows.Storage.Streams;
 
     /// <summary>

@@ -8,11 +8,9 @@ using Windows.Foundation;
 using Windows.Data.Json;
 using Windows.Networking.BackgroundTransfer;
 using Windows.Networking.Connectivity;
-using Windows.Security.Cryptography.Core;
 using Windows.Storage;
 using Windows.System.Threading;
 using Windows.UI.Core;
-using Windows.UI.Popups;
 
 namespace TELVATO
 {

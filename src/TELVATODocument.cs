@@ -5,14 +5,12 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using Windows.Data.Json;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.UI.Core;
-using Windows.UI.Xaml;
 
 namespace TELVATO
 {
@@ -50,6 +48,10 @@ namespace TELVATO
             /// Waiting in queue.
             /// </summary>
             Waiting = 5,
+            /// <summary>
+            /// Deleted on the server.
+            /// </summary>
+            Deleted = 6,
         }
 
         /// <summary>
@@ -366,19 +368,21 @@ namespace TELVATO
             mGetUsersTask = null;
             mState = TELVATODocumentState.Pending;
             // A document built from server JSON whose state is "active" (compared ignoring case)
-            // starts as Shared. Every other document starts as Pending.
-            if (isActive()) { mState = TELVATODocumentState.Shared; }
+            // starts as Shared, and one whose state is "deleted" as Deleted. Every other document
+            // starts as Pending.
+            if (hasState("active")) { mState = TELVATODocumentState.Shared; }
+            else if (hasState("deleted")) { mState = TELVATODocumentState.Deleted; }
             mProgress = new TELVATODocumentProgress();
             // A null collaborator set means the collaborators are not known yet. ProcessShareAsync
             // relies on this to treat the document as new.
             mCollaborators = null;
         }
-        private bool isActive()
+        private bool hasState(string expected)
         {
             if (null != mData && mData.ContainsKey("state"))
             {
                 string state = mData.GetNamedString("state");
-                if (state.Equals("active", StringComparison.OrdinalIgnoreCase)) { return true; }
+                if (state.Equals(expected, StringComparison.OrdinalIgnoreCase)) { return true; }
             }
             return false;
         }

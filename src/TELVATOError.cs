@@ -15,7 +15,9 @@ namespace TELVATO
 			Conversion,
 			FileNotFound,
 			Storage,
-			Internal
+			Internal,
+			None,
+			ServiceUnavailable
 		}
 		public TELVATODocument Document;
 		public Exception mException;

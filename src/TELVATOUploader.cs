@@ -2,10 +2,8 @@ using System;
 using Windows.Foundation;
 using Windows.Networking.BackgroundTransfer;
 using Windows.Storage;
-using Windows.Storage.AccessCache;
 using Windows.Storage.Streams;
 using System.Threading.Tasks;
-using Windows.ApplicationModel.Background;
 
 namespace TELVATO
 {
@@ -86,7 +84,7 @@ namespace TELVATO
             {
                 // A lost connection is treated as transient, so the command is requeued instead of
                 // carrying an error.
-                if (ex.Error.Type == TELVATOError.ErrorType.NoConnection)
+                if (ex.Error.Type == TELVATOError.TELVATOErrorType.Network)
                 {
                     command.Requeue = true;
                 }

@@ -1,0 +1,115 @@
+// Stand-in for the Windows Runtime's thread pool, core application view, dispatcher and
+// cryptographic buffers (the host platform, which does not run here). There is no UI thread, so
+// dispatched handlers run on the caller's thread.
+using System;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Text;
+using System.Threading.Tasks;
+using Windows.Foundation;
+using Windows.Storage.Streams;
+using Windows.UI.Core;
+
+namespace Windows.System.Threading
+{
+    public delegate void WorkItemHandler(IAsyncAction operation);
+
+    public static class ThreadPool
+    {
+        /// <summary>
+        /// The action completes when the handler returns; it gets the action itself, as on Windows.
+        /// </summary>
+        public static IAsyncAction RunAsync(WorkItemHandler handler)
+        {
+            IAsyncAction action = null;
+            TaskCompletionSource<IAsyncAction> self = new TaskCompletionSource<IAsyncAction>();
+            action = AsyncInfo.Run(async token => handler(await self.Task.ConfigureAwait(false)));
+            self.SetResult(action);
+            return action;
+        }
+    }
+}
+
+namespace Windows.UI.Core
+{
+    public delegate void DispatchedHandler();
+
+    public enum CoreDispatcherPriority
+    {
+        Idle = -2,
+        Low = -1,
+        Normal = 0,
+        High = 1
+    }
+
+    public sealed class CoreDispatcher
+    {
+        internal CoreDispatcher()
+        {
+        }
+
+        public bool HasThreadAccess { get { return true; } }
+
+        public IAsyncAction RunAsync(CoreDispatcherPriority priority, DispatchedHandler agileCallback)
+        {
+            agileCallback();
+            return AsyncInfo.Run(token => Task.CompletedTask);
+        }
+    }
+
+    public sealed class CoreWindow
+    {
+        internal CoreWindow()
+        {
+            Dispatcher = new CoreDispatcher();
+        }
+
+        public CoreDispatcher Dispatcher { get; private set; }
+    }
+}
+
+namespace Windows.ApplicationModel.Core
+{
+    public sealed class CoreApplicationView
+    {
+        internal CoreApplicationView()
+        {
+            CoreWindow = new CoreWindow();
+        }
+
+        public CoreWindow CoreWindow { get; private set; }
+    }
+
+    public static class CoreApplication
+    {
+        public static CoreApplicationView MainView { get; } = new CoreApplicationView();
+    }
+}
+
+namespace Windows.Security.Cryptography
+{
+    public enum BinaryStringEncoding
+    {
+        Utf8,
+        Utf16LE,
+        Utf16BE
+    }
+
+    public static class CryptographicBuffer
+    {
+        private sealed class ByteBuffer : IBuffer
+        {
+            internal byte[] Bytes;
+        }
+
+        public static IBuffer ConvertStringToBinary(string value, BinaryStringEncoding encoding)
+        {
+            Encoding enc = encoding == BinaryStringEncoding.Utf8 ? Encoding.UTF8 : encoding == BinaryStringEncoding.Utf16LE ? Encoding.Unicode : Encoding.BigEndianUnicode;
+            return new ByteBuffer { Bytes = enc.GetBytes(value) };
+        }
+
+        public static string EncodeToBase64String(IBuffer buffer)
+        {
+            return Convert.ToBase64String(((ByteBuffer)buffer).Bytes);
+        }
+    }
+}
