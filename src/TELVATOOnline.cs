@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.Data.Json;
 using Windows.Security.Cryptography;
-using Windows.Security.Cryptography.Core;
 using Windows.Storage;
 
 namespace TELVATO
@@ -18,7 +17,7 @@ namespace TELVATO
         public delegate void TELVATODocumentEvent (TELVATODocument document);
 
         private HttpClient mClient = null;
-        private string mBaseUrl = "https://server.example/v1/";
+        private string mBaseUrl = Environment.GetEnvironmentVariable("TELVATO_BASE_URL") ?? "https://server.example/v1/";
         private bool mLinked = false;
         private SemaphoreSlim mSemaphore = new SemaphoreSlim(1);
 
