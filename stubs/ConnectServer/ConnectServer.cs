@@ -223,7 +223,8 @@ namespace ConnectServer
             }
             account["id"] = NewId();
             account["password"] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(18));
-            account["created_at"] = account["updated_at"] = Now();
+            account["created_at"] = Now();
+            account["updated_at"] = Now();
             store.Accounts[(string)account["id"]] = account;
             return Copy(account);
         }
@@ -262,7 +263,8 @@ namespace ConnectServer
             document["share_url"] = baseUrl + "share/" + id;
             document["upload_resources"] = new JsonObject(sFileKinds.Select(k => new KeyValuePair<string, JsonNode>(k, baseUrl + "files/" + id + "/" + k + "?token=" + token)));
             document["download_resources"] = new JsonObject(sFileKinds.Select(k => new KeyValuePair<string, JsonNode>(k, baseUrl + "files/" + id + "/" + k)));
-            document["created_at"] = document["updated_at"] = Now();
+            document["created_at"] = Now();
+            document["updated_at"] = Now();
             store.Documents[id] = document;
             store.Collaborators[id] = new List<JsonObject>();
             store.UploadTokens[id] = token;
@@ -318,7 +320,8 @@ namespace ConnectServer
             collaborator["id"] = id;
             collaborator["document_id"] = document["id"].DeepClone();
             collaborator["collaboration_url"] = baseUrl + "share/" + document["id"] + "/" + id;
-            collaborator["created_at"] = collaborator["updated_at"] = Now();
+            collaborator["created_at"] = Now();
+            collaborator["updated_at"] = Now();
             store.Collaborators[(string)document["id"]].Add(collaborator);
             return Copy(collaborator);
         }
