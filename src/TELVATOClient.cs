@@ -254,8 +254,11 @@ namespace TELVATO
                 }
 
                 // The document is returned straight away while publishing continues in the
-                // background; progress arrives through the Share events.
-                mPublisher.Publish(document, needsRWStream, password);
+                // background; progress arrives through the Share events. Retry publishes it again
+                // with the same stream need and password.
+                document.NeedsRWStream = needsRWStream;
+                document.Password = password;
+                Republish(document);
             }
             catch (Exception)
             {
@@ -279,7 +282,7 @@ namespace TELVATO
         {
             lock (this)
             {
-                throw new Exception();
+                return mDocuments.FirstOrDefault(document => string.Equals(document.Id, id));
             }
         }
 
@@ -463,6 +466,11 @@ namespace TELVATO
         internal void Cancel(TELVATODocument document)
         {
             mPublisher.Cancel(document);
+        }
+
+        internal void Republish(TELVATODocument document)
+        {
+            mPublisher.Publish(document, document.NeedsRWStream, document.Password);
         }
 
         internal async Task UnshareAsync(TELVATODocument document)

@@ -388,6 +388,8 @@ namespace TELVATO
         }
         private StorageFile mFile;
         internal StorageFile File { get { return mFile; } }
+        internal bool NeedsRWStream { get; set; }
+        internal string Password { get; set; }
 
         private bool mPublished;
         internal bool Published { get { lock (this) { return mPublished; } } set { lock (this) { mPublished = value; } } }
@@ -623,13 +625,21 @@ namespace TELVATO
         /// </summary>
         public void Retry()
         {
+            Task.Run(async () =>
+                {
+                    try { await RetryAsync(); }
+                    catch (TELVATOException error) { error.Error.Document = this; TELVATOClient.Instance.NotifyError(TELVATOClient.TELVATOErrorAction.Share, error.Error); }
+                    catch (Exception ex) { TELVATOError error = new TELVATOError(TELVATOError.TELVATOErrorType.Internal, ex); error.Document = this; TELVATOClient.Instance.NotifyError(TELVATOClient.TELVATOErrorAction.Share, error); }
+                });
         }
 
         /// <summary>
-        /// Retries failed share.
+        /// Retries failed share: the document goes through the publisher again, its error cleared.
         /// </summary>
         public async Task RetryAsync()
         {
+            SetError(null);
+            TELVATOClient.Instance.Republish(this);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Windows.Data.Json;
 
 namespace TELVATO
@@ -11,6 +12,7 @@ namespace TELVATO
     {
         public TELVATOUser(string email, TELVATOUserPermission permission)
         {
+            if (!VerifyEmail(email)) { throw new ArgumentException("invalid email address: " + email); }
             mData = new JsonObject();
             mData.Add("email", JsonValue.CreateStringValue(email));
             mData.Add("permission", JsonValue.CreateNumberValue(Permission2Number(permission)));
@@ -260,6 +262,14 @@ namespace TELVATO
             }
 
             return TELVATOUserEmailNotification.Off;
+        }
+
+        /// <summary>
+        /// An address is a local part and a domain with a dot, around one "@", with no white space.
+        /// </summary>
+        public static bool VerifyEmail(string email)
+        {
+            return email != null && Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$");
         }
 
         private static string Email2Username(string email)
