@@ -35,10 +35,7 @@ namespace Windows.UI.Core
 
     public enum CoreDispatcherPriority
     {
-        Idle = -2,
-        Low = -1,
-        Normal = 0,
-        High = 1
+        Normal = 0
     }
 
     public sealed class CoreDispatcher
@@ -89,9 +86,7 @@ namespace Windows.Security.Cryptography
 {
     public enum BinaryStringEncoding
     {
-        Utf8,
-        Utf16LE,
-        Utf16BE
+        Utf8
     }
 
     public static class CryptographicBuffer
@@ -103,8 +98,7 @@ namespace Windows.Security.Cryptography
 
         public static IBuffer ConvertStringToBinary(string value, BinaryStringEncoding encoding)
         {
-            Encoding enc = encoding == BinaryStringEncoding.Utf8 ? Encoding.UTF8 : encoding == BinaryStringEncoding.Utf16LE ? Encoding.Unicode : Encoding.BigEndianUnicode;
-            return new ByteBuffer { Bytes = enc.GetBytes(value) };
+            return new ByteBuffer { Bytes = Encoding.UTF8.GetBytes(value) };
         }
 
         public static string EncodeToBase64String(IBuffer buffer)

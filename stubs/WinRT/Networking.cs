@@ -160,9 +160,7 @@ namespace Windows.Networking.Connectivity
 
     public enum NetworkConnectivityLevel
     {
-        None,
         LocalAccess,
-        ConstrainedInternetAccess,
         InternetAccess
     }
 

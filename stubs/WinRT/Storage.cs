@@ -24,15 +24,12 @@ namespace Windows.Storage
     public enum CreationCollisionOption
     {
         GenerateUniqueName,
-        ReplaceExisting,
-        FailIfExists,
         OpenIfExists
     }
 
     public enum ApplicationDataCreateDisposition
     {
-        Always,
-        Existing
+        Always
     }
 
     public sealed class StorageFile
@@ -106,7 +103,6 @@ namespace Windows.Storage
             return AsyncInfo.Run(token =>
             {
                 string path = IOPath.Combine(mPath, desiredName);
-                if (Directory.Exists(path) && options == CreationCollisionOption.FailIfExists) throw new IOException("Cannot create a file when that file already exists.");
                 if (Directory.Exists(path) && options == CreationCollisionOption.GenerateUniqueName) path = UniquePath(path, p => Directory.Exists(p));
                 return Task.FromResult(new StorageFolder(path));
             });
@@ -117,8 +113,7 @@ namespace Windows.Storage
             return AsyncInfo.Run(token =>
             {
                 string path = IOPath.Combine(mPath, desiredName);
-                FileMode mode = options == CreationCollisionOption.ReplaceExisting ? FileMode.Create
-                    : options == CreationCollisionOption.OpenIfExists ? FileMode.OpenOrCreate : FileMode.CreateNew;
+                FileMode mode = options == CreationCollisionOption.OpenIfExists ? FileMode.OpenOrCreate : FileMode.CreateNew;
                 while (true)
                 {
                     try
@@ -187,11 +182,6 @@ namespace Windows.Storage
         public ApplicationDataContainer CreateContainer(string name, ApplicationDataCreateDisposition disposition)
         {
             string path = mName == null ? name : mName + "\\" + name;
-            if (disposition == ApplicationDataCreateDisposition.Existing && !mFile.HasContainer(path))
-            {
-                throw new KeyNotFoundException("The container does not exist: " + name);
-            }
-
             mFile.AddContainer(path);
             return new ApplicationDataContainer(mFile, path);
         }
@@ -249,11 +239,6 @@ namespace Windows.Storage
                     mData[container.Name] = values;
                 }
             }
-        }
-
-        internal bool HasContainer(string container)
-        {
-            lock (this) { return mData.ContainsKey(container); }
         }
 
         internal void AddContainer(string container)
