@@ -29,7 +29,6 @@ namespace Windows.Data.Json
 
         double GetNumber();
 
-        JsonArray GetArray();
 
         JsonObject GetObject();
     }
@@ -156,11 +155,6 @@ namespace Windows.Data.Json
                 default: writer.WriteNullValue(); break;
             }
         }
-
-        public override string ToString()
-        {
-            return Stringify();
-        }
     }
 
     public sealed class JsonObject : IJsonValue
@@ -223,7 +217,6 @@ namespace Windows.Data.Json
 
         public string GetString() { return NotA(JsonValueType.String).GetString(); }
         public double GetNumber() { return NotA(JsonValueType.Number).GetNumber(); }
-        public JsonArray GetArray() { return NotA(JsonValueType.Array).GetArray(); }
         public JsonObject GetObject() { return this; }
 
         private IJsonValue NotA(JsonValueType type)
@@ -236,11 +229,6 @@ namespace Windows.Data.Json
         public void Add(string key, IJsonValue value) { mValues.Add(key, value); }
         public bool ContainsKey(string key) { return mValues.ContainsKey(key); }
         public bool TryGetValue(string key, out IJsonValue value) { return mValues.TryGetValue(key, out value); }
-
-        public override string ToString()
-        {
-            return Stringify();
-        }
     }
 
     public sealed class JsonArray : IJsonValue, IEnumerable<IJsonValue>
@@ -263,17 +251,11 @@ namespace Windows.Data.Json
 
         public string GetString() { throw new InvalidOperationException("The JSON value is Array, not String."); }
         public double GetNumber() { throw new InvalidOperationException("The JSON value is Array, not Number."); }
-        public JsonArray GetArray() { return this; }
         public JsonObject GetObject() { throw new InvalidOperationException("The JSON value is Array, not Object."); }
 
         public void Add(IJsonValue item) { mValues.Add(item); }
         public IEnumerator<IJsonValue> GetEnumerator() { return mValues.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
-
-        public override string ToString()
-        {
-            return Stringify();
-        }
     }
 
     internal static class JsonWriting
