@@ -29,7 +29,6 @@ namespace Windows.Data.Json
 
         double GetNumber();
 
-
         JsonObject GetObject();
     }
 
