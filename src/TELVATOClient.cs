@@ -723,6 +723,7 @@ namespace TELVATO
             TELVATOUtil.LogError(TELVATOErrorAction.Share, share.Document.Error);
             if (share.Document != null)
             {
+                share.Document.SetFailedShare(share);
                 lock (this)
                 {
                     if (mDocuments.Contains(share.Document))

@@ -568,6 +568,9 @@ namespace TELVATO
         private TELVATOShare mShare;
         internal TELVATOShare GetShare() { lock (this) { return mShare; } }
         internal void ClearShare() { lock (this) { mShare = null; } }
+        // The last share reported as failed, which Retry submits again.
+        private TELVATOShare mFailedShare;
+        internal void SetFailedShare(TELVATOShare share) { lock (this) { mFailedShare = share; } }
 
         /// <summary>
         /// Determines whether the specified object refers to the same document.
@@ -634,12 +637,16 @@ namespace TELVATO
         }
 
         /// <summary>
-        /// Retries failed share: the document goes through the publisher again, its error cleared.
+        /// Retries failed share: its error cleared, a document that is not published goes through
+        /// the publisher again, and the share that failed is submitted again.
         /// </summary>
         public async Task RetryAsync()
         {
+            TELVATOShare share;
+            lock (this) { share = mFailedShare; mFailedShare = null; }
             SetError(null);
-            TELVATOClient.Instance.Republish(this);
+            if (!Published) { TELVATOClient.Instance.Republish(this); }
+            if (null != share) { await SubmitAsync(share).ConfigureAwait(false); }
         }
 
         /// <summary>

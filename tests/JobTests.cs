@@ -190,18 +190,40 @@ namespace TELVATO.Tests
         [Fact]
         public async Task RetryAfterFailedPublishUploadsAndShares()
         {
+            // A larger PDF ahead keeps the converter busy, so the share is submitted before the
+            // missing file fails the publish.
+            await Client.CreateDocumentAsync(null, await NewPdfAsync("busy.pdf", 300), false);
             Windows.Storage.StorageFile file = await NewPdfAsync("retry.pdf");
             byte[] bytes = File.ReadAllBytes(file.Path);
             File.Delete(file.Path);
             TELVATODocument document = await Client.CreateDocumentAsync(null, file, false);
-            await UntilAsync(() => document.State == TELVATODocument.TELVATODocumentState.Failed, "failed");
+            int queued = 0, completed = 0, documentCompleted = 0;
+            TELVATOClient.TELVATOShareEvent onQueued = s => { if (s.Document == document) queued++; };
+            TELVATOClient.TELVATOShareEvent onCompleted = s => { if (s.Document == document) completed++; };
+            Client.ShareQueued += onQueued;
+            Client.ShareCompleted += onCompleted;
+            document.ShareCompleted += d => documentCompleted++;
+            try
+            {
+                Assert.False(await SubmitAsync(document.Share().Mail(new[] { "ivan@example.org" }, TELVATOUser.TELVATOUserPermission.Collaborator)));
+                Assert.Equal(1, queued);
+                Assert.Equal(TELVATOError.TELVATOErrorType.FileNotFound, document.Error.Type);
 
-            File.WriteAllBytes(file.Path, bytes);
-            document.Retry();
-            await UntilAsync(() => document.Published, "published after retry");
-            Assert.Null(document.Error);
-            Assert.True(await SubmitAsync(document.Share().Mail(new[] { "bob@example.com" }, TELVATOUser.TELVATOUserPermission.ReadOnly)));
-            lock (Store) Assert.NotEmpty(Store.Files[document.Id + "/xod"]);
+                File.WriteAllBytes(file.Path, bytes);
+                document.Retry();
+                await UntilAsync(() => completed == 1 && document.Shared, "shared after retry");
+                await Task.Delay(200);
+                Assert.Equal(1, completed);
+                Assert.Equal(1, documentCompleted);
+                Assert.Null(document.Error);
+                Assert.Equal(new[] { Email, "ivan@example.org" }, ServerCollaborators(document).Select(c => (string)c["email"]));
+                lock (Store) Assert.Single(Store.Emails, e => (string)e["document_id"] == document.Id);
+            }
+            finally
+            {
+                Client.ShareQueued -= onQueued;
+                Client.ShareCompleted -= onCompleted;
+            }
         }
     }
 }
