@@ -121,7 +121,9 @@ namespace Windows.Storage
                         new FileStream(path, mode, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete).Dispose();
                         return Task.FromResult(StorageFile.FromPath(path));
                     }
-                    catch (IOException) when (options == CreationCollisionOption.GenerateUniqueName && File.Exists(path))
+                    // "Already exists" is EEXIST (17) on Unix and ERROR_FILE_EXISTS on Windows; other IO
+                    // errors throw. File.Exists cannot tell, as the name may have been freed since.
+                    catch (IOException e) when (options == CreationCollisionOption.GenerateUniqueName && (e.HResult == 17 || e.HResult == unchecked((int)0x80070050)))
                     {
                         // Another caller took the name first: take the next free one.
                         path = UniquePath(IOPath.Combine(mPath, desiredName), p => File.Exists(p));
