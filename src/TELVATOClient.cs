@@ -527,13 +527,14 @@ namespace TELVATO
         private void OnPublishFailed(TELVATODocument document)
         {
             document.NotifyFailed();
-            if (document.GetShare() != null)
-            {
-                NotifyFailed(document.GetShare());
-            }
-            // Clears the share after the failure is reported, so the listener still receives the
-            // share object.
+            TELVATOShare share = document.GetShare();
+            // Clears the share before the failure is reported, so a Retry started from the listener
+            // keeps the share it submits again; the listener still receives the share object.
             document.ClearShare();
+            if (share != null)
+            {
+                NotifyFailed(share);
+            }
         }
 
         /// <summary>

@@ -192,25 +192,35 @@ namespace TELVATO.Tests
         {
             // A larger PDF ahead keeps the converter busy, so the share is submitted before the
             // missing file fails the publish.
-            await Client.CreateDocumentAsync(null, await NewPdfAsync("busy.pdf", 300), false);
             Windows.Storage.StorageFile file = await NewPdfAsync("retry.pdf");
             byte[] bytes = File.ReadAllBytes(file.Path);
             File.Delete(file.Path);
+            await Client.CreateDocumentAsync(null, await NewPdfAsync("busy.pdf", 300), false);
             TELVATODocument document = await Client.CreateDocumentAsync(null, file, false);
-            int queued = 0, completed = 0, documentCompleted = 0;
+            int queued = 0, queuedAtFailure = 0, completed = 0, documentCompleted = 0;
+            TELVATOError.TELVATOErrorType? failedWith = null;
+            Task retry = null;
             TELVATOClient.TELVATOShareEvent onQueued = s => { if (s.Document == document) queued++; };
             TELVATOClient.TELVATOShareEvent onCompleted = s => { if (s.Document == document) completed++; };
+            // Retries from within the listener, as an app may once the file is back.
+            TELVATOClient.TELVATOShareEvent onFailed = s =>
+            {
+                if (s.Document != document) return;
+                queuedAtFailure = queued;
+                failedWith = document.Error.Type;
+                File.WriteAllBytes(file.Path, bytes);
+                retry = document.RetryAsync();
+            };
             Client.ShareQueued += onQueued;
             Client.ShareCompleted += onCompleted;
+            Client.ShareFailed += onFailed;
             document.ShareCompleted += d => documentCompleted++;
             try
             {
                 Assert.False(await SubmitAsync(document.Share().Mail(new[] { "ivan@example.org" }, TELVATOUser.TELVATOUserPermission.Collaborator)));
-                Assert.Equal(1, queued);
-                Assert.Equal(TELVATOError.TELVATOErrorType.FileNotFound, document.Error.Type);
-
-                File.WriteAllBytes(file.Path, bytes);
-                document.Retry();
+                Assert.Equal(1, queuedAtFailure);
+                Assert.Equal(TELVATOError.TELVATOErrorType.FileNotFound, failedWith);
+                await retry;
                 await UntilAsync(() => completed == 1 && document.Shared, "shared after retry");
                 await Task.Delay(200);
                 Assert.Equal(1, completed);
@@ -223,6 +233,7 @@ namespace TELVATO.Tests
             {
                 Client.ShareQueued -= onQueued;
                 Client.ShareCompleted -= onCompleted;
+                Client.ShareFailed -= onFailed;
             }
         }
     }
