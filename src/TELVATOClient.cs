@@ -526,11 +526,13 @@ namespace TELVATO
 
         private void OnPublishFailed(TELVATODocument document)
         {
-            document.NotifyFailed();
             TELVATOShare share = document.GetShare();
-            // Clears the share before the failure is reported, so a Retry started from the listener
-            // keeps the share it submits again; the listener still receives the share object.
+            // Clears the share and records it as failed before the document's failure event and
+            // then the client's are raised, so a Retry started from either listener submits it
+            // again; the client's listeners still receive the share object.
             document.ClearShare();
+            if (share != null) { document.SetFailedShare(share); }
+            document.NotifyFailed();
             if (share != null)
             {
                 NotifyFailed(share);

@@ -451,7 +451,9 @@ namespace TELVATO
             {
                 SetError(err.Error);
                 // The document's own failure event and the client's failure notice are both
-                // raised, and the collaborator processing below is skipped.
+                // raised, and the collaborator processing below is skipped. The share is recorded as
+                // failed first, so a Retry from the document's listener submits it again.
+                SetFailedShare(share);
                 NotifyFailed();
                 TELVATOClient.Instance.NotifyFailed(share);
                 return;

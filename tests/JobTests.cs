@@ -197,15 +197,18 @@ namespace TELVATO.Tests
             File.Delete(file.Path);
             await Client.CreateDocumentAsync(null, await NewPdfAsync("busy.pdf", 300), false);
             TELVATODocument document = await Client.CreateDocumentAsync(null, file, false);
-            int queued = 0, queuedAtFailure = 0, completed = 0, documentCompleted = 0;
+            int queued = 0, queuedAtFailure = 0, failed = 0, completed = 0, documentCompleted = 0;
             TELVATOError.TELVATOErrorType? failedWith = null;
             Task retry = null;
             TELVATOClient.TELVATOShareEvent onQueued = s => { if (s.Document == document) queued++; };
             TELVATOClient.TELVATOShareEvent onCompleted = s => { if (s.Document == document) completed++; };
-            // Retries from within the listener, as an app may once the file is back.
-            TELVATOClient.TELVATOShareEvent onFailed = s =>
+            // Counts the client's failure reports that come after the document's own.
+            TELVATOClient.TELVATOShareEvent onFailed = s => { if (s.Document == document && retry != null) failed++; };
+            // Retries once from within the document's own listener, which runs before the client's,
+            // as an app may once the file is back.
+            document.ShareFailed += d =>
             {
-                if (s.Document != document) return;
+                if (retry != null) return;
                 queuedAtFailure = queued;
                 failedWith = document.Error.Type;
                 File.WriteAllBytes(file.Path, bytes);
@@ -220,6 +223,7 @@ namespace TELVATO.Tests
                 Assert.False(await SubmitAsync(document.Share().Mail(new[] { "ivan@example.org" }, TELVATOUser.TELVATOUserPermission.Collaborator)));
                 Assert.Equal(1, queuedAtFailure);
                 Assert.Equal(TELVATOError.TELVATOErrorType.FileNotFound, failedWith);
+                Assert.Equal(1, failed);
                 await retry;
                 await UntilAsync(() => completed == 1 && document.Shared, "shared after retry");
                 await Task.Delay(200);
