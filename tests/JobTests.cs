@@ -190,11 +190,11 @@ namespace TELVATO.Tests
         [Fact]
         public async Task RetryAfterFailedPublishUploadsAndShares()
         {
-            // A larger PDF ahead keeps the converter busy, so the share is submitted before the
-            // missing file fails the publish.
             Windows.Storage.StorageFile file = await NewPdfAsync("retry.pdf");
             byte[] bytes = File.ReadAllBytes(file.Path);
             File.Delete(file.Path);
+            // A larger PDF ahead keeps the converter busy, so the share is submitted before the
+            // missing file fails the publish.
             await Client.CreateDocumentAsync(null, await NewPdfAsync("busy.pdf", 300), false);
             TELVATODocument document = await Client.CreateDocumentAsync(null, file, false);
             int queued = 0, queuedAtFailure = 0, failed = 0, completed = 0, documentCompleted = 0;
