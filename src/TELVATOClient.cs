@@ -165,26 +165,41 @@ namespace TELVATO
         private async Task StartAsync()
         {
             // The lock makes publisher creation and its event wiring happen at most once even if
-            // Start is called concurrently; the online start below runs on every call that gets
-            // past the check.
+            // Start is called concurrently. mStarting stays set while the online start runs and
+            // after it succeeds; a failed online start clears it, so the next call runs it again.
             lock (this)
             {
-                if (mStarted)
+                if (mStarting)
                 {
                     return;
                 }
 
-                mPublisher = new TELVATOPublisher();
-                mPublisher.PublishQueued += OnPublishQueued;
-                mPublisher.PublishStarted += OnPublishStarted;
-                mPublisher.PublishCompleted += OnPublishCompleted;
-                mPublisher.PublishFailed += OnPublishFailed;
-                mPublisher.Start();
-                mStarted = true;
+                mStarting = true;
+                if (!mStarted)
+                {
+                    mPublisher = new TELVATOPublisher();
+                    mPublisher.PublishQueued += OnPublishQueued;
+                    mPublisher.PublishStarted += OnPublishStarted;
+                    mPublisher.PublishCompleted += OnPublishCompleted;
+                    mPublisher.PublishFailed += OnPublishFailed;
+                    mPublisher.Start();
+                    mStarted = true;
+                }
             }
 
             // Runs outside the lock because a lock cannot span an await.
-            await TELVATOOnline.Instance.StartAsync().ConfigureAwait(false);
+            try
+            {
+                await TELVATOOnline.Instance.StartAsync().ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                lock (this)
+                {
+                    mStarting = false;
+                }
+                throw;
+            }
         }
 
         /// <summary>
@@ -363,7 +378,16 @@ namespace TELVATO
             IList<TELVATODocument> toDelete = null;
             WorkItemHandler deleteDocuments = null;
             mLoadingDocs = true;
-            onlineDocuments = await TELVATOOnline.Instance.AccountGetDocumentsAsync().ConfigureAwait(false);
+            try
+            {
+                onlineDocuments = await TELVATOOnline.Instance.AccountGetDocumentsAsync().ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                // A failed fetch ends this sync, so a later document request syncs again.
+                mLoadingDocs = false;
+                throw;
+            }
 
             toDelete = new List<TELVATODocument>();
             lock (this)

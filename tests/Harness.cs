@@ -40,6 +40,10 @@ namespace TELVATO.Tests
         internal static bool StartUpdateAvailable;
         internal static string StartUserName;
         internal static List<string> StartDocumentIds;
+        /// <summary>A first start whose network went away after the link: its error, and what a
+        /// document request found after that failed first sync.</summary>
+        internal static TELVATOClient.TELVATOErrorAction? LostStartError;
+        internal static List<string> DocumentIdsAfterLostStart;
 
         static Harness()
         {
@@ -60,11 +64,31 @@ namespace TELVATO.Tests
             stored.Values["username"] = "alice";
             stored.Values["email"] = Email;
 
-            // The server's version is ahead while the client starts, so the start's check shows.
-            Store.Options.Current = "1.6";
-            // The handler runs on another thread while this constructor still runs, so it keeps
-            // what it finds in locals: the class's statics are not readable there yet.
+            // The first start links through a second address of the service, which then stops, so
+            // its first sync fails as on a network that went away; then the client's own address
+            // is back and the app asks for its documents.
             TELVATOClient client = TELVATOClient.Instance;
+            TELVATOOnline online = TELVATOOnline.Instance;
+            WebApplication gone = Service.Create(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" }, Store);
+            gone.StartAsync().GetAwaiter().GetResult();
+            Environment.SetEnvironmentVariable("TELVATO_BASE_URL", gone.Urls.First() + "/v1/");
+            TELVATOOnline.Instance = new TELVATOOnline();
+            TELVATOOnline.Instance.LinkAsync().GetAwaiter().GetResult();
+            gone.StopAsync().GetAwaiter().GetResult();
+            var lost = new TaskCompletionSource<TELVATOClient.TELVATOErrorAction>(TaskCreationOptions.RunContinuationsAsynchronously);
+            TELVATOClient.TELVATOErrorEvent onLost = (action, error) => lost.TrySetResult(action);
+            client.Error += onLost;
+            client.Start();
+            if (lost.Task.Wait(TimeSpan.FromSeconds(60))) LostStartError = lost.Task.Result;
+            client.Error -= onLost;
+            Environment.SetEnvironmentVariable("TELVATO_BASE_URL", BaseUrl);
+            TELVATOOnline.Instance = online;
+            DocumentIdsAfterLostStart = client.GetDocumentsAsync().GetAwaiter().GetResult()?.Select(d => d.Id).ToList();
+
+            // The server's version is ahead while the client starts again, so the start's check
+            // shows. The handler runs on another thread while this constructor still runs, so it
+            // keeps what it finds in locals: the class's statics are not readable there yet.
+            Store.Options.Current = "1.6";
             var started = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             bool updateAvailable = false;
             string userName = null;

@@ -23,6 +23,10 @@ namespace TELVATO.Tests
             // The link loaded the server's account over the stored username.
             Assert.Equal("alice-server", StartUserName);
             Assert.Contains((string)SeededDocument["id"], StartDocumentIds);
+            // Before that, a start whose first sync failed on a lost network: a document request
+            // then synced, and the next Start ran the online start again.
+            Assert.Equal(TELVATOClient.TELVATOErrorAction.Link, LostStartError);
+            Assert.Contains((string)SeededDocument["id"], DocumentIdsAfterLostStart);
         }
 
         [Fact]
