@@ -720,15 +720,15 @@ namespace TELVATO
         public async Task<TELVATOUser.TELVATOUserEmailNotification> GetEmailNotificationAsync()
         {
             // A pending share's setting takes priority over the stored owner entry.
-            if (null != mShare) { return mShare.EmailNotification; }
+            TELVATOShare share = GetShare();
+            if (null != share) { return share.EmailNotification; }
 
-            var collaborators = mCollaborators;
-            // The cached collaborators are dropped to force a fresh fetch, and put back if the
-            // fetch fails. With no owner in the result this would throw.
-            mCollaborators = null;
-            try { await GetUsersAsync().ConfigureAwait(false); }
-            catch (TELVATOException ex) { TELVATOUtil.LogError(TELVATOClient.TELVATOErrorAction.CollaboratorRetrieval, ex.Error); mCollaborators = collaborators; throw; }
-            catch (Exception ex) { TELVATOException xex = new TELVATOException(TELVATOError.TELVATOErrorType.Internal, ex); TELVATOUtil.LogError(TELVATOClient.TELVATOErrorAction.CollaboratorRetrieval, xex.Error); mCollaborators = collaborators; throw xex; }
+            // A fresh fetch is forced while the cached collaborators stay, so a share being
+            // processed or another request meanwhile still sees them, and a failed fetch leaves
+            // them as they were. With no owner in the result this would throw.
+            try { await GetUsersAsync(true).ConfigureAwait(false); }
+            catch (TELVATOException ex) { TELVATOUtil.LogError(TELVATOClient.TELVATOErrorAction.CollaboratorRetrieval, ex.Error); throw; }
+            catch (Exception ex) { TELVATOException xex = new TELVATOException(TELVATOError.TELVATOErrorType.Internal, ex); TELVATOUtil.LogError(TELVATOClient.TELVATOErrorAction.CollaboratorRetrieval, xex.Error); throw xex; }
             return (null != mCollaborators) ? Owner.EmailNotification : TELVATOUser.TELVATOUserEmailNotification.Off;
         }
 

@@ -131,7 +131,9 @@ namespace TELVATO.Tests
             Assert.True(await SubmitAsync(share));
 
             Assert.Equal("bob@example.com", Assert.Single(await document.GetUsersAsync()).Email);
-            Assert.Equal(TELVATOUser.TELVATOUserEmailNotification.Daily, await document.GetEmailNotificationAsync());
+            // A second request while the first one's fetch runs still finds the owner's setting.
+            Assert.All(await Task.WhenAll(document.GetEmailNotificationAsync(), document.GetEmailNotificationAsync()),
+                setting => Assert.Equal(TELVATOUser.TELVATOUserEmailNotification.Daily, setting));
             JsonObject owner = ServerCollaborators(document)[0];
             Assert.Equal((string)owner["collaboration_url"], document.PrivateURL);
             lock (Store)
