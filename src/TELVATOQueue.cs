@@ -128,10 +128,11 @@ namespace TELVATO
                 try
                 {
                     // The loop re-checks emptiness after every wake, since Wake and the requeue
-                    // pause can pulse while nothing new is queued.
-                    while (mQueue.IsEmpty)
+                    // pause can pulse while nothing new is queued. It checks under the condition
+                    // lock, which Enqueue takes to pulse, so a command queued in between is seen.
+                    lock (mCondition)
                     {
-                        lock (mCondition)
+                        while (mQueue.IsEmpty)
                         {
                             Monitor.Wait(mCondition);
                         }

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using static TELVATO.Tests.Harness;
@@ -104,6 +107,48 @@ namespace TELVATO.Tests
             Assert.False(await uploader.ProcessAsync(command));
             Assert.Equal(command.Error != null, failed);
             return command;
+        }
+
+        /// <summary>
+        /// Holds the first command until let go, and reports each command it was given.
+        /// </summary>
+        private sealed class HeldWorker : TELVATOQueue.IXWSWorker
+        {
+            internal readonly ManualResetEventSlim Running = new ManualResetEventSlim(), LetGo = new ManualResetEventSlim();
+            internal readonly BlockingCollection<TELVATOCommand> Processed = new BlockingCollection<TELVATOCommand>();
+            public event TELVATOQueue.TELVATOWorkerCommand WorkQueued, WorkStarted, WorkCompleted, WorkFailed, WorkCanceled;
+
+            public Task<bool> ProcessAsync(TELVATOCommand command)
+            {
+                Running.Set();
+                LetGo.Wait();
+                Processed.Add(command);
+                return Task.FromResult(true);
+            }
+        }
+
+        [Fact]
+        public async Task QueueTakesACommandQueuedAsItsWorkerGoesToWait()
+        {
+            var worker = new HeldWorker();
+            var queue = new TELVATOQueue(worker);
+            queue.Start();
+            TELVATODocument document = new TELVATODocument(await NewPdfAsync("queued.pdf"));
+            TELVATOCommand first = new TELVATOCommand(document, null), second = new TELVATOCommand(document, null);
+            queue.Enqueue(first);
+            Assert.True(worker.Running.Wait(TimeSpan.FromSeconds(10)));
+            // The worker finishes the first command, finds the queue empty and goes to wait while
+            // the second one comes: its signal must not be lost.
+            object condition = typeof(TELVATOQueue).GetField("mCondition", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(queue);
+            lock (condition)
+            {
+                worker.LetGo.Set();
+                Thread.Sleep(300);
+                queue.Enqueue(second);
+            }
+            TELVATOCommand processed;
+            Assert.True(worker.Processed.TryTake(out processed, TimeSpan.FromSeconds(10)) && processed == first);
+            Assert.True(worker.Processed.TryTake(out processed, TimeSpan.FromSeconds(10)) && processed == second, "the second command waits");
         }
 
         [Fact]
