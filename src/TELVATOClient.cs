@@ -665,10 +665,6 @@ namespace TELVATO
         {
             TELVATOUtil.LogError(action, error);
 
-            // CollaboratorUpdate errors are logged a second time.
-            if (action == TELVATOErrorAction.CollaboratorUpdate)
-                TELVATOUtil.LogError(action, error);
-
             if (CoreApplication.MainView.CoreWindow.Dispatcher.HasThreadAccess)
             {
                 NotifyErrorOnUI(action, error);

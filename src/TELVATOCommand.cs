@@ -71,7 +71,7 @@ namespace TELVATO
         /// </summary>
         internal void ThrowIfCancellationRequested()
         {
-            if (mCancelled) throw new OperationCanceledException("Cancel requested");
+            if (Cancelled) throw new OperationCanceledException("Cancel requested");
         }
 
         private bool mCancelled;

@@ -27,8 +27,8 @@ namespace TELVATO
         }
 
         /// <summary>
-        /// Reads mLinked under lock(this). Writes in AccountCreateAsync and AccountQueryAsync
-        /// happen under mSemaphore instead, not under this lock.
+        /// Reads mLinked under lock(this). Writes in LinkAsync and AccountQueryAsync happen under
+        /// mSemaphore instead, not under this lock.
         /// </summary>
         internal bool Linked
         {
@@ -102,8 +102,10 @@ namespace TELVATO
                 }
 
                 // Loaded again after linking because AccountCreateAsync stores new credentials via
-                // SetNewAccount, which the first call could not have seen.
+                // SetNewAccount, which the first call could not have seen. A new account counts as
+                // linked only now, so no caller that skips the semaphore sends without them.
                 LoadAuthHeader();
+                mLinked = true;
             }
             finally
             {
@@ -307,7 +309,6 @@ namespace TELVATO
             JsonValue responseJson = await GetJsonAsync(responseContent).ConfigureAwait(false);
             account = responseJson.GetObject();
             XWSDB.Instance.SetNewAccount(account);
-            mLinked = true;
         }
 
         private async Task AccountQueryAsync()
