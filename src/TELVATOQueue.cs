@@ -175,7 +175,9 @@ namespace TELVATO
                     else if (mCurrent.Requeue)
                     {
                         // This was a PDF where we need to wait for authentication
-                        // to happen, so queue it up then pause for a bit
+                        // to happen, so queue it up then pause for a bit. The flag is taken here,
+                        // so a later attempt that fails with an error is not requeued again.
+                        mCurrent.Requeue = false;
                         mQueue.Enqueue(mCurrent);
                         // The requeued command goes to the back, so other commands waiting behind
                         // it run first.

@@ -84,6 +84,25 @@ namespace TELVATO.Tests
                 TELVATOCommand refused = await UploadThroughAsync(BaseUrl + "missing/");
                 Assert.False(refused.Requeue);
                 Assert.Equal(TELVATOError.TELVATOErrorType.Server, refused.Error.Type);
+
+                // Through the queue: requeued on the lost connection, then failed by the server
+                // once it answers, and not queued again.
+                var uploader = new TELVATOUploader();
+                var queue = new TELVATOQueue(uploader);
+                var failed = new ManualResetEventSlim();
+                uploader.WorkFailed += c => failed.Set();
+                var command = new TELVATOCommand(new TELVATODocument(await NewPdfAsync("requeued.pdf")), null);
+                Environment.SetEnvironmentVariable("TELVATO_BASE_URL", "http://127.0.0.1:" + closedPort + "/v1/");
+                TELVATOOnline.Instance = new TELVATOOnline();
+                queue.Start();
+                queue.Enqueue(command);
+                await UntilAsync(() => queue.IsQueued(command.Document), "requeued");
+                Environment.SetEnvironmentVariable("TELVATO_BASE_URL", BaseUrl + "missing/");
+                TELVATOOnline.Instance = new TELVATOOnline();
+                for (int i = 0; i < 200 && !failed.Wait(50); i++) queue.Wake();
+                Assert.True(failed.IsSet);
+                await Task.Delay(300);
+                Assert.False(queue.IsQueued(command.Document));
             }
             finally
             {
