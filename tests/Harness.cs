@@ -51,7 +51,8 @@ namespace TELVATO.Tests
             Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(sFolder, "tmp"));
             Directory.CreateDirectory(Path.Combine(sFolder, "tmp"));
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => { try { Directory.Delete(sFolder, true); } catch (IOException) { } };
-            WebApplication app = Service.Create(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" }, Store);
+            string[] serviceArgs = { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" };
+            WebApplication app = Service.Create(serviceArgs, Store);
             app.StartAsync().GetAwaiter().GetResult();
             BaseUrl = app.Urls.First() + "/v1/";
             Environment.SetEnvironmentVariable("TELVATO_BASE_URL", BaseUrl);
@@ -69,10 +70,9 @@ namespace TELVATO.Tests
             // is back and the app asks for its documents.
             TELVATOClient client = TELVATOClient.Instance;
             TELVATOOnline online = TELVATOOnline.Instance;
-            WebApplication gone = Service.Create(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" }, Store);
+            WebApplication gone = Service.Create(serviceArgs, Store);
             gone.StartAsync().GetAwaiter().GetResult();
-            Environment.SetEnvironmentVariable("TELVATO_BASE_URL", gone.Urls.First() + "/v1/");
-            TELVATOOnline.Instance = new TELVATOOnline();
+            UseServiceAt(gone.Urls.First() + "/v1/");
             TELVATOOnline.Instance.LinkAsync().GetAwaiter().GetResult();
             gone.StopAsync().GetAwaiter().GetResult();
             var lost = new TaskCompletionSource<TELVATOClient.TELVATOErrorAction>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -111,6 +111,16 @@ namespace TELVATO.Tests
         }
 
         internal static string BaseUrl { get; private set; }
+
+        /// <summary>
+        /// A new online service instance for the client, at the given address, which it reads when
+        /// created.
+        /// </summary>
+        internal static void UseServiceAt(string baseUrl)
+        {
+            Environment.SetEnvironmentVariable("TELVATO_BASE_URL", baseUrl);
+            TELVATOOnline.Instance = new TELVATOOnline();
+        }
 
         /// <summary>
         /// A call to the service as any app would make it, with the account's Basic auth.

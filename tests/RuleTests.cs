@@ -72,12 +72,12 @@ namespace TELVATO.Tests
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            string lostUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/v1/";
             listener.Stop();
             TELVATOOnline online = TELVATOOnline.Instance;
             try
             {
-                TELVATOCommand lost = await UploadThroughAsync("http://127.0.0.1:" + closedPort + "/v1/");
+                TELVATOCommand lost = await UploadThroughAsync(lostUrl);
                 Assert.True(lost.Requeue);
                 Assert.Null(lost.Error);
 
@@ -92,13 +92,11 @@ namespace TELVATO.Tests
                 var failed = new ManualResetEventSlim();
                 uploader.WorkFailed += c => failed.Set();
                 var command = new TELVATOCommand(new TELVATODocument(await NewPdfAsync("requeued.pdf")), null);
-                Environment.SetEnvironmentVariable("TELVATO_BASE_URL", "http://127.0.0.1:" + closedPort + "/v1/");
-                TELVATOOnline.Instance = new TELVATOOnline();
+                UseServiceAt(lostUrl);
                 queue.Start();
                 queue.Enqueue(command);
                 await UntilAsync(() => queue.IsQueued(command.Document), "requeued");
-                Environment.SetEnvironmentVariable("TELVATO_BASE_URL", BaseUrl + "missing/");
-                TELVATOOnline.Instance = new TELVATOOnline();
+                UseServiceAt(BaseUrl + "missing/");
                 for (int i = 0; i < 200 && !failed.Wait(50); i++) queue.Wake();
                 Assert.True(failed.IsSet);
                 await Task.Delay(300);
@@ -117,8 +115,7 @@ namespace TELVATO.Tests
         /// </summary>
         private static async Task<TELVATOCommand> UploadThroughAsync(string baseUrl)
         {
-            Environment.SetEnvironmentVariable("TELVATO_BASE_URL", baseUrl);
-            TELVATOOnline.Instance = new TELVATOOnline();
+            UseServiceAt(baseUrl);
             var uploader = new TELVATOUploader();
             bool failed = false;
             uploader.WorkFailed += c => failed = true;
