@@ -884,7 +884,7 @@ namespace TELVATO
                 throw new ArgumentException("username is not optional");
             }
 
-            bool emailChanged = false;
+            bool accountChanged = false;
             var oldUsername = UserName;
             var oldEmail = Email;
             var newAccount = GetAccount();
@@ -897,10 +897,10 @@ namespace TELVATO
                 newAccount.SetNamedValue("email", JsonValue.CreateStringValue(email));
             }
 
-            // A change to either the username or the email counts, despite the variable name; when
-            // neither changed nothing is stored or sent.
-            emailChanged = !string.Equals(oldUsername, username) || !string.Equals(oldEmail, email);
-            if (emailChanged)
+            // A change to either the username or the email counts; when neither changed nothing is
+            // stored or sent.
+            accountChanged = !string.Equals(oldUsername, username) || !string.Equals(oldEmail, email);
+            if (accountChanged)
             {
                 // With a stored account the update goes to the server; otherwise it is only
                 // written locally.

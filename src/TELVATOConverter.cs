@@ -314,13 +314,13 @@ namespace TELVATO
 
         private async Task<StorageFile> CreateFileSinkAsync(TELVATOCommand command)
         {
-            var thumbnailFolder = await TELVATOClient.Instance.GetTELVATOFolderAsync().ConfigureAwait(false);
+            var telvatoFolder = await TELVATOClient.Instance.GetTELVATOFolderAsync().ConfigureAwait(false);
 
             // Only the name stem is kept, so "report.pdf" becomes "report.xod". GenerateUniqueName
             // prevents overwriting an existing file with that name.
             var sanitized = Path.GetFileNameWithoutExtension(command.Document.Filename) + @".xod";
 
-            StorageFile retValue = await thumbnailFolder.CreateFileAsync(sanitized, Windows.Storage.CreationCollisionOption.GenerateUniqueName).AsTask().ConfigureAwait(false);
+            StorageFile retValue = await telvatoFolder.CreateFileAsync(sanitized, Windows.Storage.CreationCollisionOption.GenerateUniqueName).AsTask().ConfigureAwait(false);
 
             return retValue;
         }

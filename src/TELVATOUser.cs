@@ -274,8 +274,8 @@ namespace TELVATO
 
         private static string Email2Username(string email)
         {
-            int delta = email.IndexOf('@');
-            return delta < 0 ? "anonymous" : email.Substring(0, delta);
+            int atIndex = email.IndexOf('@');
+            return atIndex < 0 ? "anonymous" : email.Substring(0, atIndex);
         }
 
         private JsonObject mData;
