@@ -120,10 +120,9 @@ namespace TELVATO
                         doc.InitStdSecurityHandler(command.Password);
                     }
 
-                    bool retValueTemp = true;
                     // Form fields are flattened before any output is produced, so the XFDF,
                     // preview image and XOD are all built from the flattened content.
-                    doc.FlattenAnnotations(retValueTemp);
+                    doc.FlattenAnnotations(true);
 
                     // Flatten Xodo signatures
                     FlattenXodoSignatures(doc);

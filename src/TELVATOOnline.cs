@@ -318,7 +318,7 @@ namespace TELVATO
 
             response = await GetResponseAsync(mClient.GetAsync(uri)).ConfigureAwait(false);
             // GetResponseAsync throws on a non-success status, so this line only ever sees
-            // success. Line 283 sets mLinked to true regardless.
+            // success. The method's last line sets mLinked to true regardless.
             mLinked = response.IsSuccessStatusCode;
             HttpContent responseContent = response.Content;
             JsonValue responseJson = await GetJsonAsync(responseContent).ConfigureAwait(false);

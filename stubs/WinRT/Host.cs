@@ -20,9 +20,8 @@ namespace Windows.System.Threading
         /// </summary>
         public static IAsyncAction RunAsync(WorkItemHandler handler)
         {
-            IAsyncAction action = null;
             TaskCompletionSource<IAsyncAction> self = new TaskCompletionSource<IAsyncAction>();
-            action = AsyncInfo.Run(async token => handler(await self.Task.ConfigureAwait(false)));
+            IAsyncAction action = AsyncInfo.Run(async token => handler(await self.Task.ConfigureAwait(false)));
             self.SetResult(action);
             return action;
         }
