@@ -97,8 +97,8 @@ namespace TELVATO.Tests
                 queue.Enqueue(command);
                 await UntilAsync(() => queue.IsQueued(command.Document), "requeued");
                 UseServiceAt(BaseUrl + "missing/");
-                for (int i = 0; i < 200 && !failed.Wait(50); i++) queue.Wake();
-                Assert.True(failed.IsSet);
+                // Each poll wakes the queue from its requeue pause.
+                await UntilAsync(() => { queue.Wake(); return failed.IsSet; }, "failed by the server", 10);
                 await Task.Delay(300);
                 Assert.False(queue.IsQueued(command.Document));
             }
