@@ -95,7 +95,9 @@ namespace TELVATO.Tests
                 UseServiceAt(lostUrl);
                 queue.Start();
                 queue.Enqueue(command);
-                await UntilAsync(() => queue.IsQueued(command.Document), "requeued");
+                // The document waits once the queue has taken it back; queued alone it is already
+                // before its first attempt.
+                await UntilAsync(() => command.Document.Waiting, "requeued");
                 UseServiceAt(BaseUrl + "missing/");
                 // Each poll wakes the queue from its requeue pause.
                 await UntilAsync(() => { queue.Wake(); return failed.IsSet; }, "failed by the server", 10);
