@@ -17,10 +17,11 @@ namespace Windows.System.Threading
     {
         /// <summary>
         /// The action completes when the handler returns; it gets the action itself, as on Windows.
+        /// It never runs the handler on the caller's thread, which a queue worker's loop would then hold for good.
         /// </summary>
         public static IAsyncAction RunAsync(WorkItemHandler handler)
         {
-            TaskCompletionSource<IAsyncAction> self = new TaskCompletionSource<IAsyncAction>();
+            TaskCompletionSource<IAsyncAction> self = new TaskCompletionSource<IAsyncAction>(TaskCreationOptions.RunContinuationsAsynchronously);
             IAsyncAction action = AsyncInfo.Run(async token => handler(await self.Task.ConfigureAwait(false)));
             self.SetResult(action);
             return action;
